@@ -440,7 +440,7 @@ namespace Bralerio.Shared.DataAccess
 
         public IDataReader ExecuteReader(CommandType commandType, string commandText)
         {
-            return ExecuteReader(GetConnection(), commandType,
+            return ExecuteReader(commandType,
                                                 commandText, (IDbDataParameter[])null);
         }
 
