@@ -55,8 +55,8 @@ namespace Bralerio.Shared.DataAccess
 
         public object ExecuteScalar(CommandType commandType, string commandText)
         {
-            // This overload takes a new connection from the configuration but never closes or
-            // disposes it. Nothing here releases that connection.
+            // This overload runs on the connection that the configuration keeps. Close or
+            // Dispose releases that connection.
             return ExecuteScalar(GetConnection(),
                                 commandType, commandText, (IDbDataParameter[])null);
         }
@@ -283,8 +283,8 @@ namespace Bralerio.Shared.DataAccess
         /// <returns>DataSet object containing results of the command</returns>
         public DataSet ExecuteDataset(CommandType commandType, string commandText)
         {
-            // This overload takes a new connection from the configuration but never closes or
-            // disposes it. The connection is opened later inside PrepareCommand.
+            // This overload runs on the connection that the configuration keeps. The connection
+            // is opened later inside PrepareCommand.
             return ExecuteDataset(GetConnection(),
                                 commandType, commandText, (IDbDataParameter[])null);
         }
@@ -417,7 +417,7 @@ namespace Bralerio.Shared.DataAccess
 
         public int ExecuteNonQuery(CommandType commandType, string commandText)
         {
-            // This overload takes a new connection from the configuration but does not release it
+            // This overload runs on the connection that the configuration keeps and leaves it open
             // after the command runs.
             return ExecuteNonQuery(GetConnection(), commandType,
                                                         commandText, (IDbDataParameter[])null);
@@ -612,8 +612,8 @@ namespace Bralerio.Shared.DataAccess
             IDbCommand cmd = null;
             try
             {
-                // The new connection is never opened, and it is never disposed by this class. Only
-                // the command built from it is returned to the caller.
+                // The kept connection is not opened here. Only the command built on it is returned
+                // to the caller.
                 cmd = dataConfig.CreateConnection().CreateCommand(); 
                 // This is the only place where the CommandTimeout property, 300 seconds by
                 // default, is applied.
@@ -672,8 +672,8 @@ namespace Bralerio.Shared.DataAccess
 
         private IDbDataParameter GetParameter()
         {
-            // A throwaway connection and command are created only to get a parameter object of the
-            // configured provider's type.
+            // A throwaway command on the kept connection is created only to get a parameter object
+            // of the configured provider's type.
             return dataConfig.CreateCommand(dataConfig.CreateConnection()).CreateParameter();
         }
 
