@@ -103,9 +103,6 @@ namespace Bralerio.Shared.DataAccess
                                         CommandType commandType, string commandText,
                                         params IDbDataParameter[] commandParameters)
         {
-            // CreateCommand on dataConfig does not apply cmdTimeout. Only the public
-            // CreateCommand() sets CommandTimeout, so commands run through ExecuteScalar,
-            // ExecuteDataset and ExecuteReader keep the provider default.
             IDbCommand cmd = dataConfig.CreateCommand(connection);
 
             PrepareCommand(cmd, connection, transaction, commandType,
@@ -615,8 +612,8 @@ namespace Bralerio.Shared.DataAccess
                 // The kept connection is not opened here. Only the command built on it is returned
                 // to the caller.
                 cmd = dataConfig.CreateConnection().CreateCommand(); 
-                // This is the only place where the CommandTimeout property, 300 seconds by
-                // default, is applied.
+                // The CommandTimeout property, 300 seconds by default, is applied here as
+                // PrepareCommand applies it to the commands that the Execute methods run.
                 cmd.CommandTimeout = cmdTimeout;
             }
             catch
@@ -699,6 +696,9 @@ namespace Bralerio.Shared.DataAccess
 
             //set the command type
             command.CommandType = commandType;
+
+            //set the command timeout
+            command.CommandTimeout = cmdTimeout;
 
             //attach the command parameters if they are provided
             if (commandParameters != null)
