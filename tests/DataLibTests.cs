@@ -97,6 +97,7 @@ namespace Bralerio.Shared.DataAccess.Tests
 			IDataReader reader = lib.ExecuteReader(CommandType.Text, "SELECT item FROM orders");
 			Assert.True(reader.Read());
 			Assert.Equal("pen", reader.GetString(0));
+			Assert.Equal(ConnectionState.Open, lib.GetConnection().State);
 			reader.Close();
 			Assert.Equal(ConnectionState.Closed, lib.GetConnection().State);
 
