@@ -562,13 +562,13 @@ namespace Bralerio.Shared.DataAccess
                 if (File.Exists(sFilePath))
                 {
                     FileStream fStream = new FileStream(sFilePath, FileMode.Open, FileAccess.Read);
-                    byte[] stream = new byte[fStream.Length];
+                    byte[] bytes = new byte[fStream.Length];
                     // A single Read call may return fewer bytes than the file length. Files larger
                     // than int.MaxValue bytes overflow this cast.
-                    fStream.Read(stream, 0, (int) fStream.Length);
+                    fStream.Read(bytes, 0, (int) fStream.Length);
                     // The stream is not closed if Read throws before this line.
                     fStream.Close();
-                    return stream;
+                    return bytes;
                 }
                 else throw new FileNotFoundException("Specified Image file not found!");
             }
